@@ -7,5 +7,6 @@ public partial class MainWindow : Window
     {
         // Loads the layout from MainWindow.xaml, so it runs first.
         InitializeComponent();
+        DataContext = new ViewModels.MainViewModel();
     }
 }
