@@ -241,9 +241,12 @@ namespace MTGLifeCounter.Services
             
             foreach (var record in history)
             {
+                // A name holding a comma, quote or line break is quoted, with its quotes doubled.
+                string playerName = record.PlayerName.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0
+                    ? $"\"{record.PlayerName.Replace("\"", "\"\"")}\"" : record.PlayerName;
                 // The change gets an explicit sign: 5 becomes "+5", -3 stays "-3" and 0 prints
                 // "0". The timestamp drops fractions of a second and the offset.
-                writer.WriteLine($"{record.RoundNumber},{record.PlayerName}," +
+                writer.WriteLine($"{record.RoundNumber},{playerName}," +
                                $"{record.PreviousLife},{record.NewLife},{record.ChangeAmount:+#;-#;0}," +
                                $"{record.Timestamp:yyyy-MM-dd HH:mm:ss}");
             }

@@ -50,9 +50,9 @@ namespace MTGLifeCounter.ViewModels
         }
 
         /// <summary>
-        /// Formats only the minute and second components, so the default 50 minutes shows "50:00".
+        /// Shows whole minutes, hours included, and seconds, so the default 50 minutes shows "50:00".
         /// </summary>
-        public string RemainingTimeDisplay => $"{_remainingTime.Minutes:D2}:{_remainingTime.Seconds:D2}";
+        public string RemainingTimeDisplay => $"{(int)_remainingTime.TotalMinutes:D2}:{_remainingTime.Seconds:D2}";
 
         public int RoundNumber
         {
@@ -249,10 +249,13 @@ namespace MTGLifeCounter.ViewModels
             panel.Children.Add(buttonPanel);
 
             dialog.Content = panel;
-            // Focus and selection are set before ShowDialog, so typing replaces the whole current
-            // name.
-            textBox.Focus();
-            textBox.SelectAll();
+            // Focus and selection are set once the dialog is loaded, as a hidden window takes no
+            // focus, so typing replaces the whole current name.
+            dialog.Loaded += (s, e) =>
+            {
+                textBox.Focus();
+                textBox.SelectAll();
+            };
 
             dialog.ShowDialog();
         }
@@ -271,9 +274,12 @@ namespace MTGLifeCounter.ViewModels
             }
         }
 
-        private void NewGame()
+        /// <summary>
+        /// After a won game askFirst is false: the ended session must not stay in use.
+        /// </summary>
+        private void NewGame(bool askFirst = true)
         {
-            var result = MessageBox.Show("Start a new game? This will reset all scores and start from Round 1.",
+            var result = !askFirst ? MessageBoxResult.Yes : MessageBox.Show("Start a new game? This will reset all scores and start from Round 1.",
                 "New Game", MessageBoxButton.YesNo, MessageBoxImage.Question);
 
             if (result == MessageBoxResult.Yes)
@@ -389,13 +395,15 @@ namespace MTGLifeCounter.ViewModels
             if (winningPlayer.RoundsWon >= 3)
             {
                 _databaseService.EndGameSession(_currentGameId, winningPlayer.Name);
+                // Already ended, so NewGame does not end it again.
+                _currentGameId = 0;
                 AddEventToHistory($"🏆 {winningPlayer.Name} wins the game!");
 
                 MessageBox.Show($"{winningPlayer.Name} wins the game! (Best of 5)", "Game Over",
                     MessageBoxButton.OK, MessageBoxImage.Information);
 
                 // Start new game
-                NewGame();
+                NewGame(askFirst: false);
             }
             else
             {
