@@ -226,7 +226,7 @@ namespace MTGLifeCounter.ViewModels
                 Height = 35
             };
 
-            var buttonPanel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            var buttonPanel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
             var okButton = new Button { Content = "OK", Width = 80, Height = 35, Margin = new Thickness(0, 0, 10, 0), IsDefault = true };
             var cancelButton = new Button { Content = "Cancel", Width = 80, Height = 35, IsCancel = true };
 
@@ -262,7 +262,7 @@ namespace MTGLifeCounter.ViewModels
 
         private void ChangePlayerAvatar(Player player)
         {
-            var dialog = new Microsoft.Win32.OpenFileDialog
+            var dialog = new OpenFileDialog
             {
                 Filter = "Image files (*.png;*.jpg;*.jpeg;*.gif;*.bmp)|*.png;*.jpg;*.jpeg;*.gif;*.bmp",
                 Title = "Select Avatar Image"
@@ -482,7 +482,7 @@ namespace MTGLifeCounter.ViewModels
 
         private void ExportHistory()
         {
-            var dialog = new Microsoft.Win32.SaveFileDialog
+            var dialog = new SaveFileDialog
             {
                 Filter = "CSV files (*.csv)|*.csv",
                 FileName = $"MTG_Game_{_currentGameId}_{DateTime.Now:yyyyMMdd_HHmmss}.csv",
